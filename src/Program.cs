@@ -8,6 +8,7 @@
  * combination of language, theme and Pro state.
  */
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows;
 
 namespace ZalnoVan
@@ -39,6 +40,14 @@ namespace ZalnoVan
                 }
             }
 
+            return RunWindow();
+        }
+
+        // Kept out of Main so the command-line jobs run where WPF is absent (Mono): the JIT loads
+        // PresentationFramework only when this method is called.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int RunWindow()
+        {
             // Run blocks until the window closes, so the GUI path always returns 0 whatever
             // happens inside the window.
             Application app = new Application();

@@ -364,9 +364,11 @@ namespace ZalnoVan
             // be true while NetworkType stays "Offline" when every adapter was filtered out.
             try
             {
+                // ZALNOVAN_PING_HOST, when set, replaces both public addresses (tests and local runs).
+                string pingHost = Environment.GetEnvironmentVariable("ZALNOVAN_PING_HOST");
                 using (var ping = new Ping())
                 {
-                    PingReply reply = ping.Send("1.1.1.1", 1200);
+                    PingReply reply = ping.Send(string.IsNullOrEmpty(pingHost) ? "1.1.1.1" : pingHost, 1200);
                     if (reply != null && reply.Status == IPStatus.Success)
                     {
                         snap.InternetOnline = true;
@@ -377,7 +379,7 @@ namespace ZalnoVan
                         // The second address is tried only after the first fails. With a 1200 ms
                         // timeout each, the check can block for roughly 2.4 seconds, and PingMs
                         // stays −1 when neither replies.
-                        reply = ping.Send("8.8.8.8", 1200);
+                        reply = ping.Send(string.IsNullOrEmpty(pingHost) ? "8.8.8.8" : pingHost, 1200);
                         if (reply != null && reply.Status == IPStatus.Success)
                         {
                             snap.InternetOnline = true;
