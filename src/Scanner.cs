@@ -815,8 +815,9 @@ namespace ZalnoVan
             }
             catch { }
 
-            // The newest parseable InstalledOn across all hotfixes is used. Entries whose text
-            // DateTime.TryParse rejects under the current culture are skipped.
+            // The newest parseable InstalledOn across all hotfixes is used. WMI reports it as
+            // month/day/year whatever the machine's culture, so it is parsed with the invariant
+            // culture; entries it rejects are skipped.
             try
             {
                 DateTime newest = DateTime.MinValue;
@@ -826,7 +827,7 @@ namespace ZalnoVan
                     {
                         string raw = SafeStr(hf["InstalledOn"], "");
                         DateTime dt;
-                        if (!string.IsNullOrEmpty(raw) && DateTime.TryParse(raw, out dt))
+                        if (!string.IsNullOrEmpty(raw) && DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
                         {
                             if (dt > newest) newest = dt;
                         }
@@ -1054,8 +1055,9 @@ namespace ZalnoVan
 
                     foreach (string prof in profileDirs)
                     {
-                        // Each existing candidate is added on its own. When both "Cache" and its
-                        // "Cache_Data" child exist, both paths are in the list.
+                        // Each existing candidate is added on its own, except "Cache" when its
+                        // "Cache_Data" child is already listed, so those files are not counted
+                        // twice.
                         string[] cachePaths = {
                             Path.Combine(prof, @"Cache\Cache_Data"),
                             Path.Combine(prof, "Cache"),
@@ -1064,7 +1066,7 @@ namespace ZalnoVan
                         };
                         foreach (string cp in cachePaths)
                         {
-                            if (Directory.Exists(cp)) result.Add(cp);
+                            if (Directory.Exists(cp) && !result.Contains(Path.Combine(cp, "Cache_Data"))) result.Add(cp);
                         }
                     }
                 }
