@@ -102,7 +102,7 @@ namespace ZalnoVan
                 {
                     // Free space is cut by 14.8 GB with a floor of 1.0; for example, 10.0 GB free
                     // gives max(1.0, -4.8) = 1.0.
-                    beforeSnapshot.Volumes[0].FreeGB = Math.Max(1.0, Math.Round((double)actualSnapshot.Volumes[0].FreeGB - 14.8, 1));
+                    beforeSnapshot.Volumes[0].FreeGB = Math.Max(1.0, Math.Round(actualSnapshot.Volumes[0].FreeGB - 14.8, 1));
                 }
                 // The score drops 18 points but not below 45: a score of 70 gives 52, and a score
                 // of 50 gives 45.
