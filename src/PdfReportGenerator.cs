@@ -362,10 +362,10 @@ namespace ZalnoVan
                 DrawText(p, Margin + 12, diskY, 8.8, true, pal.TextPrimary, "[" + pd.MediaType + "] " + Truncate(pd.Name, 42) + " (" + Fmt(pd.TotalGB) + " GB)" + extraMetrics);
                 // Only the exact string "OK" counts as healthy and gets a localised label. Any
                 // other status text is printed as it is, with a critical-coloured border and text.
-                bool driveMedical = pd.SmartStatus == "OK";
-                string smartStatusLabel = "SMART: " + (driveMedical ? I18n.T(lang, "OK", "HEALTHY") : pd.SmartStatus);
-                FillAndStrokeRect(p, Margin + contentWidth - 106, diskY - 9, 94, 14, pal.PillBg, driveMedical ? pal.PillBorder : pal.BarCritical);
-                DrawText(p, Margin + contentWidth - 98, diskY + 0.8, 7.8, true, driveMedical ? pal.AccentHeading : pal.BarCritical, smartStatusLabel);
+                bool driveHealthy = pd.SmartStatus == "OK";
+                string smartStatusLabel = "SMART: " + (driveHealthy ? I18n.T(lang, "OK", "HEALTHY") : pd.SmartStatus);
+                FillAndStrokeRect(p, Margin + contentWidth - 106, diskY - 9, 94, 14, pal.PillBg, driveHealthy ? pal.PillBorder : pal.BarCritical);
+                DrawText(p, Margin + contentWidth - 98, diskY + 0.8, 7.8, true, driveHealthy ? pal.AccentHeading : pal.BarCritical, smartStatusLabel);
                 diskY += 19;
             }
 
