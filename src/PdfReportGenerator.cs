@@ -614,7 +614,7 @@ namespace ZalnoVan
             double pdfY = PageH - yTop - h;
             sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture,
                 "{0} rg {1:F2} {2:F2} {3:F2} {4:F2} re f\n",
-                new object[] { HexToRgbPdf(hexColor), x, pdfY, w, h });
+                HexToRgbPdf(hexColor), x, pdfY, w, h);
         }
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace ZalnoVan
             double pdfY = PageH - yTop - h;
             sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture,
                 "{0} rg {1} RG 0.7 w {2:F2} {3:F2} {4:F2} {5:F2} re B\n",
-                new object[] { HexToRgbPdf(fillHex), HexToRgbPdf(strokeHex), x, pdfY, w, h });
+                HexToRgbPdf(fillHex), HexToRgbPdf(strokeHex), x, pdfY, w, h);
         }
 
         /// <summary>
@@ -668,7 +668,7 @@ namespace ZalnoVan
         {
             sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture,
                 "{0} RG {1:F2} w {2:F2} {3:F2} m {4:F2} {5:F2} l S\n",
-                new object[] { HexToRgbPdf(strokeHex), width, x1, PageH - yTop1, x2, PageH - yTop2 });
+                HexToRgbPdf(strokeHex), width, x1, PageH - yTop1, x2, PageH - yTop2);
         }
 
         /// <summary>
@@ -681,7 +681,7 @@ namespace ZalnoVan
             string font = bold ? "/F2" : "/F1";
             sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture,
                 "BT {0} {1:F2} Tf {2} rg 1 0 0 1 {3:F2} {4:F2} Tm ({5}) Tj ET\n",
-                new object[] { font, fontSize, HexToRgbPdf(hexColor), x, pdfY, EscapePdfWinAnsi(text) });
+                font, fontSize, HexToRgbPdf(hexColor), x, pdfY, EscapePdfWinAnsi(text));
         }
 
         /// <summary>
@@ -704,7 +704,7 @@ namespace ZalnoVan
             double pdfY = PageH - yTop - h;
             sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture,
                 "q {0:F2} 0 0 {1:F2} {2:F2} {3:F2} cm /{4} Do Q\n",
-                new object[] { w, h, x, pdfY, name });
+                w, h, x, pdfY, name);
         }
 
         /// <summary>
@@ -732,7 +732,7 @@ namespace ZalnoVan
             int b = Convert.ToInt32(clean.Substring(4, 2), 16);
             return string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "{0:F3} {1:F3} {2:F3}",
-                new object[] { r / 255.0, g / 255.0, b / 255.0 });
+                r / 255.0, g / 255.0, b / 255.0);
         }
 
         /// <summary>
@@ -836,7 +836,7 @@ namespace ZalnoVan
                 string resources = hasLogo ? " /XObject << /ImLogo 7 0 R >>" : "";
                 WriteAscii(ms, string.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {0:F2} {1:F2}] /Resources << /Font << /F1 4 0 R /F2 5 0 R >>{2} >> /Contents 6 0 R >>\nendobj\n",
-                    new object[] { PageW, PageH, resources }));
+                    PageW, PageH, resources));
                 offsets.Add(ms.Position);
                 WriteAscii(ms, "4 0 obj\n<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>\nendobj\n");
                 offsets.Add(ms.Position);
@@ -853,7 +853,7 @@ namespace ZalnoVan
                     offsets.Add(ms.Position);
                     WriteAscii(ms, string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "7 0 obj\n<< /Type /XObject /Subtype /Image /Width {0} /Height {1} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {2} >>\nstream\n",
-                        new object[] { logoW, logoH, logoJpeg.Length }));
+                        logoW, logoH, logoJpeg.Length));
                     ms.Write(logoJpeg, 0, logoJpeg.Length);
                     WriteAscii(ms, "\nendstream\nendobj\n");
                 }
